@@ -88,6 +88,7 @@ namespace LanroFen {
 			MenuItem[] menu = new MenuItem[] {
 				new MenuItem("Upload Spirometry Data Now!", menuRunClick),
 				new MenuItem("Settings...", menuSettingsClick),
+				new MenuItem("Advanced Settings...", menuAdvancedClick),
 				new MenuItem("Go to Spirometry 360 Website", menuWebsiteClick),
 				new MenuItem("View Log File", menuViewLogFileClick),
 				new MenuItem("About...", menuAboutClick),

@@ -1,0 +1,189 @@
+using System;
+using System.Data;
+using System.Drawing;
+using System.IO;
+using System.Windows.Forms;
+
+namespace LanroFen
+{
+    public class SettingsForm : Form
+    {
+        public NotificationIcon owner;
+
+        private TextBox dbLocationBox;
+        private TextBox programDirBox;
+        private TextBox uploadURLBox;
+        private CheckBox autoUploadBox;
+        private CheckBox clinicalVersionBox;
+        private DataGridView deviceGrid;
+        private DataTable deviceList;
+
+        public SettingsForm()
+        {
+            dbLocationBox = AddTextBox(this, "dbLocationBox", "Database file:", 12);
+            dbLocationBox.Width = 272;
+            Button browseButton = new Button();
+            browseButton.Text = "Browse...";
+            browseButton.Location = new Point(430, 10);
+            browseButton.Click += new EventHandler(BrowseClick);
+            Controls.Add(browseButton);
+            programDirBox = AddTextBox(this, "programDirBox", "Data folder:", 40);
+            uploadURLBox = AddTextBox(this, "uploadURLBox", "Upload address:", 68);
+
+            autoUploadBox = new CheckBox();
+            autoUploadBox.Name = "autoUploadBox";
+            autoUploadBox.Text = "Upload automatically when the database changes";
+            autoUploadBox.Location = new Point(150, 96);
+            autoUploadBox.Width = 362;
+            Controls.Add(autoUploadBox);
+
+            clinicalVersionBox = new CheckBox();
+            clinicalVersionBox.Name = "clinicalVersionBox";
+            clinicalVersionBox.Text = "Clinical version (upload patient details)";
+            clinicalVersionBox.Location = new Point(150, 120);
+            clinicalVersionBox.Width = 362;
+            Controls.Add(clinicalVersionBox);
+
+            deviceGrid = new DataGridView();
+            deviceGrid.Name = "deviceGrid";
+            deviceGrid.Location = new Point(12, 150);
+            deviceGrid.Size = new Size(500, 150);
+            deviceGrid.AllowUserToAddRows = false;
+            deviceGrid.AllowUserToDeleteRows = false;
+            Controls.Add(deviceGrid);
+
+            Button saveButton = new Button();
+            saveButton.Name = "saveButton";
+            saveButton.Text = "Save";
+            saveButton.Location = new Point(356, 312);
+            saveButton.Click += new EventHandler(SaveClick);
+            Controls.Add(saveButton);
+
+            Button cancelButton = new Button();
+            cancelButton.Name = "cancelButton";
+            cancelButton.Text = "Cancel";
+            cancelButton.Location = new Point(437, 312);
+            cancelButton.Click += new EventHandler(CancelClick);
+            Controls.Add(cancelButton);
+
+            AcceptButton = saveButton;
+            CancelButton = cancelButton;
+            ClientSize = new Size(524, 347);
+            FormBorderStyle = FormBorderStyle.FixedDialog;
+            MaximizeBox = false;
+            StartPosition = FormStartPosition.CenterScreen;
+            Text = "Spiro360 Settings";
+        }
+
+        /// <summary>
+        /// Adds a captioned text box to form; AdvancedSettings uses it too.
+        /// </summary>
+        internal static TextBox AddTextBox(Form form, string name, string caption, int top)
+        {
+            Label label = new Label();
+            label.Text = caption;
+            label.Location = new Point(12, top + 3);
+            label.Width = 135;
+            form.Controls.Add(label);
+
+            TextBox textBox = new TextBox();
+            textBox.Name = name;
+            textBox.Location = new Point(150, top);
+            textBox.Width = 362;
+            form.Controls.Add(textBox);
+            return textBox;
+        }
+
+        public void SetDBLocation(string dbLocation)
+        {
+            dbLocationBox.Text = dbLocation;
+        }
+
+        public void SetProgramDir(string programDir)
+        {
+            programDirBox.Text = programDir;
+        }
+
+        public void SetUploadURL(string uploadURL)
+        {
+            uploadURLBox.Text = uploadURL;
+        }
+
+        public void SetAutoUpload(string autoUpload)
+        {
+            autoUploadBox.Checked = autoUpload == "true";
+        }
+
+        public void SetClinicalVersion(string clinicalVersion)
+        {
+            clinicalVersionBox.Checked = clinicalVersion == "true";
+        }
+
+        /// <summary>
+        /// Shows the table from NotificationIcon.getDeviceList; only includeInUpload is editable.
+        /// </summary>
+        public void SetDeviceList(DataTable devices)
+        {
+            foreach (DataColumn column in devices.Columns)
+            {
+                column.ReadOnly = column.ColumnName != "includeInUpload";
+            }
+            deviceList = devices;
+            deviceGrid.DataSource = devices;
+        }
+
+        private void BrowseClick(object sender, EventArgs e)
+        {
+            OpenFileDialog dialog = new OpenFileDialog();
+            dialog.Filter = "Access database (*.mdb)|*.mdb";
+            if (dialog.ShowDialog() == DialogResult.OK)
+            {
+                dbLocationBox.Text = dialog.FileName;
+                if (File.Exists(dialog.FileName))
+                {
+                    SetDeviceList(owner.getDeviceList(dialog.FileName));
+                }
+            }
+        }
+
+        private void SaveClick(object sender, EventArgs e)
+        {
+            deviceGrid.EndEdit();
+            Preferences prefs = owner.prefs;
+            bool dbChanged = prefs.dbLocation != dbLocationBox.Text;
+            prefs.dbLocation = dbLocationBox.Text;
+            prefs.programDataDir = programDirBox.Text;
+            prefs.httpsUploadURL = uploadURLBox.Text;
+            prefs.autoUpload = autoUploadBox.Checked ? "true" : "false";
+            prefs.clinicalVersion = clinicalVersionBox.Checked ? "true" : "false";
+
+            if (deviceList != null)
+            {
+                foreach (DataRow row in deviceList.Rows)
+                {
+                    SpiroDevice device = prefs.getDevice(row.Field<int>("deviceId"));
+                    if (device == null)
+                    {
+                        device = new SpiroDevice();
+                        device.deviceId = row.Field<int>("deviceId");
+                        device.maxTestUploaded = row.Field<int>("lastTestUploaded");
+                        prefs.addDevice(device);
+                    }
+                    device.includeInUpload = row.Field<bool>("includeInUpload");
+                }
+            }
+
+            if (dbChanged)
+            {
+                owner.DatabaseLocationChanged();
+            }
+            owner.SettingsFormSaved();
+            Close();
+        }
+
+        private void CancelClick(object sender, EventArgs e)
+        {
+            Close();
+        }
+    }
+}
