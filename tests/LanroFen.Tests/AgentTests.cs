@@ -26,7 +26,8 @@ namespace LanroFen.Tests
         private readonly string work = Path.Combine(Path.GetTempPath(), "lanrofen-" + Guid.NewGuid().ToString("N"));
         private readonly string db;
         private readonly string uploads;
-        private Process server;
+        private readonly Process server;
+        private int port;
 
         public AgentTests()
         {
@@ -41,7 +42,7 @@ namespace LanroFen.Tests
             uploads = Path.Combine(work, "uploads");
             Directory.CreateDirectory(uploads);
             Directory.SetCurrentDirectory(work);
-            server = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(root, "stubs", "upload_server.py") + "\" " + FreePort(out _) + " \"" + uploads + "\"") { UseShellExecute = false });
+            server = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(root, "stubs", "upload_server.py") + "\" " + FreePort() + " \"" + uploads + "\"") { UseShellExecute = false });
         }
 
         public void Dispose()
@@ -53,17 +54,16 @@ namespace LanroFen.Tests
             }
         }
 
-        private int port;
-
-        private int FreePort(out TcpListener listener)
+        private int FreePort()
         {
-            listener = new TcpListener(IPAddress.Loopback, 0);
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return port;
         }
 
+        /// <summary>The upload stand-in's address, once it listens.</summary>
         private string ServerUrl
         {
             get
@@ -190,13 +190,24 @@ namespace LanroFen.Tests
         [Fact]
         public void FailedUploadLeavesTheDevicesPrefsAsTheyWere()
         {
-            FreePort(out _);
+            FreePort();
             NotificationIcon ni = Start("http://127.0.0.1:" + port + "/upload", "device:1001|includeInUpload:True|lastUploadDate:then|maxTestUploaded:10");
 
             AutomaticRun(ni);
 
             Assert.Contains("device:1001|includeInUpload:True|lastUploadDate:then|maxTestUploaded:10", File.ReadAllLines(ConfigFile));
             Assert.Contains("System.Net.WebException", File.ReadAllText(Path.Combine(work, DataDir + @"\spiro_export.log")));
+        }
+
+        [Fact]
+        public void DeletedDatabaseShowsTheErrorIcon()
+        {
+            NotificationIcon ni = Start("http://127.0.0.1:9/upload");
+            File.Delete(db);
+
+            ni.OnEasyWareDBChanged(null, new FileSystemEventArgs(WatcherChangeTypes.Deleted, Path.GetDirectoryName(db), Path.GetFileName(db)));
+
+            Assert.StartsWith("Spiro360\nERROR: No EasyWare Database!", Field<NotifyIcon>(ni, "notifyIcon").Text);
         }
 
         [Fact]
