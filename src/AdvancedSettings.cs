@@ -1,5 +1,4 @@
 using System;
-using System.Drawing;
 using System.Windows.Forms;
 
 namespace LanroFen
@@ -16,25 +15,7 @@ namespace LanroFen
             uploadURLBox = SettingsForm.AddTextBox(this, "uploadURLBox", "Upload address:", 12);
             httpsUploadURLBox = SettingsForm.AddTextBox(this, "httpsUploadURLBox", "Secure upload address:", 40);
 
-            Button saveButton = new Button();
-            saveButton.Name = "saveButton";
-            saveButton.Text = "Save";
-            saveButton.Location = new Point(356, 76);
-            saveButton.Click += new EventHandler(SaveClick);
-            Controls.Add(saveButton);
-
-            Button cancelButton = new Button();
-            cancelButton.Text = "Cancel";
-            cancelButton.Location = new Point(437, 76);
-            cancelButton.Click += new EventHandler(CancelClick);
-            Controls.Add(cancelButton);
-
-            AcceptButton = saveButton;
-            CancelButton = cancelButton;
-            ClientSize = new Size(524, 111);
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            MaximizeBox = false;
-            StartPosition = FormStartPosition.CenterScreen;
+            SettingsForm.AddSaveCancel(this, 76, new EventHandler(SaveClick));
             Text = "Spiro360 Advanced Settings";
         }
 
@@ -49,11 +30,6 @@ namespace LanroFen
             owner.prefs.uploadURL = uploadURLBox.Text;
             owner.prefs.httpsUploadURL = httpsUploadURLBox.Text;
             owner.prefs.save();
-            Close();
-        }
-
-        private void CancelClick(object sender, EventArgs e)
-        {
             Close();
         }
     }

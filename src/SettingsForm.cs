@@ -22,27 +22,12 @@ namespace LanroFen
         {
             dbLocationBox = AddTextBox(this, "dbLocationBox", "Database file:", 12);
             dbLocationBox.Width = 272;
-            Button browseButton = new Button();
-            browseButton.Text = "Browse...";
-            browseButton.Location = new Point(430, 10);
-            browseButton.Click += new EventHandler(BrowseClick);
-            Controls.Add(browseButton);
+            AddButton(this, "browseButton", "Browse...", 430, 10, new EventHandler(BrowseClick));
             programDirBox = AddTextBox(this, "programDirBox", "Data folder:", 40);
             uploadURLBox = AddTextBox(this, "uploadURLBox", "Upload address:", 68);
 
-            autoUploadBox = new CheckBox();
-            autoUploadBox.Name = "autoUploadBox";
-            autoUploadBox.Text = "Upload automatically when the database changes";
-            autoUploadBox.Location = new Point(150, 96);
-            autoUploadBox.Width = 362;
-            Controls.Add(autoUploadBox);
-
-            clinicalVersionBox = new CheckBox();
-            clinicalVersionBox.Name = "clinicalVersionBox";
-            clinicalVersionBox.Text = "Clinical version (upload patient details)";
-            clinicalVersionBox.Location = new Point(150, 120);
-            clinicalVersionBox.Width = 362;
-            Controls.Add(clinicalVersionBox);
+            autoUploadBox = AddCheckBox("autoUploadBox", "Upload automatically when the database changes", 96);
+            clinicalVersionBox = AddCheckBox("clinicalVersionBox", "Clinical version (upload patient details)", 120);
 
             deviceGrid = new DataGridView();
             deviceGrid.Name = "deviceGrid";
@@ -52,31 +37,23 @@ namespace LanroFen
             deviceGrid.AllowUserToDeleteRows = false;
             Controls.Add(deviceGrid);
 
-            Button saveButton = new Button();
-            saveButton.Name = "saveButton";
-            saveButton.Text = "Save";
-            saveButton.Location = new Point(356, 312);
-            saveButton.Click += new EventHandler(SaveClick);
-            Controls.Add(saveButton);
-
-            Button cancelButton = new Button();
-            cancelButton.Name = "cancelButton";
-            cancelButton.Text = "Cancel";
-            cancelButton.Location = new Point(437, 312);
-            cancelButton.Click += new EventHandler(CancelClick);
-            Controls.Add(cancelButton);
-
-            AcceptButton = saveButton;
-            CancelButton = cancelButton;
-            ClientSize = new Size(524, 347);
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            MaximizeBox = false;
-            StartPosition = FormStartPosition.CenterScreen;
+            AddSaveCancel(this, 312, new EventHandler(SaveClick));
             Text = "Spiro360 Settings";
         }
 
+        private CheckBox AddCheckBox(string name, string caption, int top)
+        {
+            CheckBox checkBox = new CheckBox();
+            checkBox.Name = name;
+            checkBox.Text = caption;
+            checkBox.Location = new Point(150, top);
+            checkBox.Width = 362;
+            Controls.Add(checkBox);
+            return checkBox;
+        }
+
         /// <summary>
-        /// Adds a captioned text box to form; AdvancedSettings uses it too.
+        /// Adds a captioned text box to form; AdvancedSettings uses it too, and AboutBox AddButton.
         /// </summary>
         internal static TextBox AddTextBox(Form form, string name, string caption, int top)
         {
@@ -92,6 +69,31 @@ namespace LanroFen
             textBox.Width = 362;
             form.Controls.Add(textBox);
             return textBox;
+        }
+
+        internal static Button AddButton(Form form, string name, string caption, int left, int top, EventHandler click)
+        {
+            Button button = new Button();
+            button.Name = name;
+            button.Text = caption;
+            button.Location = new Point(left, top);
+            button.Click += click;
+            form.Controls.Add(button);
+            return button;
+        }
+
+        /// <summary>
+        /// Adds Save and Cancel at the foot of a fixed dialog; Cancel closes it. AdvancedSettings
+        /// uses it too.
+        /// </summary>
+        internal static void AddSaveCancel(Form form, int top, EventHandler save)
+        {
+            form.AcceptButton = AddButton(form, "saveButton", "Save", 356, top, save);
+            form.CancelButton = AddButton(form, "cancelButton", "Cancel", 437, top, delegate { form.Close(); });
+            form.ClientSize = new Size(524, top + 35);
+            form.FormBorderStyle = FormBorderStyle.FixedDialog;
+            form.MaximizeBox = false;
+            form.StartPosition = FormStartPosition.CenterScreen;
         }
 
         public void SetDBLocation(string dbLocation)
@@ -178,11 +180,6 @@ namespace LanroFen
                 owner.DatabaseLocationChanged();
             }
             owner.SettingsFormSaved();
-            Close();
-        }
-
-        private void CancelClick(object sender, EventArgs e)
-        {
             Close();
         }
     }
