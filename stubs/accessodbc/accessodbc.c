@@ -169,10 +169,9 @@ SQLRETURN SQL_API SQLMoreResults(SQLHSTMT h) { return SQL_NO_DATA; }
 SQLRETURN SQL_API SQLGetInfo(SQLHDBC h, SQLUSMALLINT type, SQLPOINTER buf, SQLSMALLINT len, SQLSMALLINT *outlen)
 {
     Dbc *c = h;
-    const char *s = type == SQL_DRIVER_ODBC_VER ? "03.00" : type == SQL_DBMS_NAME ? "ACCESS" : NULL;
-    if (!s)
+    if (type != SQL_DRIVER_ODBC_VER)
         return fail(&c->d, "HY096", "information type not supported");
-    SQLSMALLINT n = put_str(s, buf, len);
+    SQLSMALLINT n = put_str("03.00", buf, len);
     if (outlen) *outlen = n;
     return SQL_SUCCESS;
 }
@@ -289,24 +288,18 @@ SQLRETURN SQL_API SQLColAttribute(SQLHSTMT h, SQLUSMALLINT col, SQLUSMALLINT fie
         return fail(&s->d, "07009", "invalid column number");
     int t = s->types[col - 1];
     switch (field) {
-    case SQL_DESC_NAME: case SQL_COLUMN_NAME: case SQL_DESC_LABEL: case SQL_DESC_BASE_COLUMN_NAME:
+    case SQL_DESC_NAME:
         str = sqlite3_column_name(s->st, col - 1); break;
-    case SQL_DESC_TYPE_NAME: case SQL_DESC_LOCAL_TYPE_NAME:
+    case SQL_DESC_TYPE_NAME:
         str = TYPES[t].name; break;
-    case SQL_DESC_TABLE_NAME: case SQL_DESC_BASE_TABLE_NAME: case SQL_DESC_SCHEMA_NAME:
-    case SQL_DESC_CATALOG_NAME: case SQL_DESC_LITERAL_PREFIX: case SQL_DESC_LITERAL_SUFFIX:
-        str = ""; break;
-    case SQL_DESC_CONCISE_TYPE: case SQL_DESC_TYPE:
+    case SQL_DESC_CONCISE_TYPE:
         n = TYPES[t].type; break;
-    case SQL_DESC_OCTET_LENGTH: case SQL_DESC_LENGTH: case SQL_COLUMN_LENGTH: case SQL_DESC_PRECISION:
-    case SQL_COLUMN_PRECISION: case SQL_DESC_DISPLAY_SIZE:
+    case SQL_DESC_OCTET_LENGTH: case SQL_COLUMN_PRECISION:
         n = TYPES[t].size; break;
     case SQL_DESC_NULLABLE:
         n = SQL_NULLABLE; break;
     case SQL_DESC_UPDATABLE:
         n = SQL_ATTR_READWRITE_UNKNOWN; break;
-    case SQL_DESC_COUNT:
-        n = s->ncols; break;
     }
     if (str) {
         SQLSMALLINT l = put_str(str, buf, len);
@@ -337,19 +330,15 @@ SQLRETURN SQL_API SQLGetData(SQLHSTMT h, SQLUSMALLINT col, SQLSMALLINT ctype, SQ
         return SQL_SUCCESS;
     }
     switch (ctype) {
-    case SQL_C_SLONG: case SQL_C_LONG: case SQL_C_ULONG:
+    case SQL_C_SLONG:
         *(SQLINTEGER *)buf = sqlite3_column_int(s->st, i); *ind = sizeof(SQLINTEGER); return SQL_SUCCESS;
-    case SQL_C_SSHORT: case SQL_C_SHORT: case SQL_C_USHORT:
+    case SQL_C_SSHORT:
         *(SQLSMALLINT *)buf = sqlite3_column_int(s->st, i); *ind = sizeof(SQLSMALLINT); return SQL_SUCCESS;
-    case SQL_C_STINYINT: case SQL_C_UTINYINT: case SQL_C_TINYINT: case SQL_C_BIT:
-        *(SQLCHAR *)buf = sqlite3_column_int(s->st, i); *ind = 1; return SQL_SUCCESS;
-    case SQL_C_SBIGINT: case SQL_C_UBIGINT:
-        *(SQLBIGINT *)buf = sqlite3_column_int64(s->st, i); *ind = sizeof(SQLBIGINT); return SQL_SUCCESS;
     case SQL_C_FLOAT:
         *(SQLREAL *)buf = sqlite3_column_double(s->st, i); *ind = sizeof(SQLREAL); return SQL_SUCCESS;
     case SQL_C_DOUBLE:
         *(SQLDOUBLE *)buf = sqlite3_column_double(s->st, i); *ind = sizeof(SQLDOUBLE); return SQL_SUCCESS;
-    case SQL_C_TYPE_TIMESTAMP: case SQL_C_TIMESTAMP: {
+    case SQL_C_TYPE_TIMESTAMP: {
         SQL_TIMESTAMP_STRUCT *ts = buf;
         int y = 0, mo = 0, d = 0, hh = 0, mi = 0, ss = 0;
         if (sscanf((const char *)sqlite3_column_text(s->st, i), "%d-%d-%d %d:%d:%d", &y, &mo, &d, &hh, &mi, &ss) < 3)
