@@ -16,7 +16,6 @@ namespace LanroFen
         private CheckBox autoUploadBox;
         private CheckBox clinicalVersionBox;
         private DataGridView deviceGrid;
-        private DataTable deviceList;
 
         public SettingsForm()
         {
@@ -53,7 +52,7 @@ namespace LanroFen
         }
 
         /// <summary>
-        /// Adds a captioned text box to form; AdvancedSettings uses it too, and AboutBox AddButton.
+        /// Adds a captioned text box to form; AdvancedSettings uses it too (and AboutBox uses AddButton).
         /// </summary>
         internal static TextBox AddTextBox(Form form, string name, string caption, int top)
         {
@@ -130,7 +129,6 @@ namespace LanroFen
             {
                 column.ReadOnly = column.ColumnName != "includeInUpload";
             }
-            deviceList = devices;
             deviceGrid.DataSource = devices;
         }
 
@@ -159,6 +157,7 @@ namespace LanroFen
             prefs.autoUpload = autoUploadBox.Checked ? "true" : "false";
             prefs.clinicalVersion = clinicalVersionBox.Checked ? "true" : "false";
 
+            DataTable deviceList = deviceGrid.DataSource as DataTable;
             if (deviceList != null)
             {
                 foreach (DataRow row in deviceList.Rows)
