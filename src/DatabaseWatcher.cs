@@ -79,6 +79,7 @@ namespace LanroFen
 
                     if(deleteMonitor)
                     {
+                       dbWatcher.Dispose();
                        dbWatcher = null;
                     }
                 }

@@ -25,13 +25,11 @@ namespace LanroFen
                 sw = File.AppendText(programDataDir + @"\spiro_export.log");
             }
 
-            if (sw != null)
+            using (sw)
             {
                 sw.Write(DateTime.Now.ToString("[MM/dd/yyyy hh:mm:ss tt K] "));
                 sw.WriteLine(msg);
             }
-
-            sw.Close();
         }
     }
 }

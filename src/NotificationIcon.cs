@@ -8,6 +8,7 @@ using System.Data.Common;
 using System.Data.Odbc;
 using System.Threading;
 using System.ComponentModel;
+using System.Runtime.CompilerServices;
 
 namespace LanroFen {
 	public sealed class NotificationIcon {
@@ -20,6 +21,7 @@ namespace LanroFen {
 		public Preferences prefs;
 		public string connectionString;
 		private String defaultNotifyIconText;
+		private bool runPending;
 
 		/// <summary>
 		/// $SERIAL_NUMBER and $MIN_RECORD_NUMBER are replaced as plain text in ExportDevice. Access
@@ -229,6 +231,9 @@ namespace LanroFen {
 			if (progressForm != null) {
 				progressForm.Close();
 			}
+			if (runPending) {
+				ExportSpiroData(false);
+			}
 		}
 
 		private void ProgressChanged(object sender, ProgressChangedEventArgs e) // This event fires when the background update thread
@@ -281,7 +286,15 @@ namespace LanroFen {
 			notifyIcon.Icon = Icon.FromHandle(iconBitmap.GetHicon());
 		}
 
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		private void ExportSpiroData(bool showProgressDialog) {
+			// A run asked for while another is busy would take over bwkr, progressForm and the
+			// copy; it starts without a dialog once the busy run completes.
+			if (bwkr != null && bwkr.IsBusy) {
+				runPending = true;
+				return;
+			}
+			runPending = false;
 			bwkr = new BackgroundWorker();
 			bwkr.WorkerReportsProgress = true;
 			bwkr.WorkerSupportsCancellation = false;
@@ -326,8 +339,8 @@ namespace LanroFen {
 			} catch (Exception ex) {
 				if (notifyOnCompletion) {
 					MessageBox.Show("Error exporting EasyWare database.  See log file for details.");
-					log.LogMessage(ex.ToString());
 				}
+				log.LogMessage(ex.ToString());
 			}
 			IDbConnection dbcon = null;
 			IDbCommand cmd = null;
@@ -427,8 +440,8 @@ namespace LanroFen {
 			} catch (Exception ex) {
 				if (notifyOnCompletion) {
 					MessageBox.Show("Error exporting EasyWare database.  See log file for details.");
-					log.LogMessage(ex.ToString());
 				}
+				log.LogMessage(ex.ToString());
 			}
 			// The source file's last write time is saved in ticks along with the other prefs.
 			prefs.dbModificationTimestamp = File.GetLastWriteTime(prefs.dbLocation).Ticks;
@@ -443,12 +456,21 @@ namespace LanroFen {
 			writer = new StreamWriter(prefs.programDataDir + @"\spiro_export.txt");
 
 			IDbConnection dbcon = new OdbcConnection(connectionString);
-			dbcon.Open();
-			IDbCommand cmd = dbcon.CreateCommand();
-			string sqlStr = getRecordsSQLString().Replace("$SERIAL_NUMBER", serialNumber.ToString());
-			sqlStr = sqlStr.Replace("$MIN_RECORD_NUMBER", lastUploadedRecord.ToString());
-			cmd.CommandText = sqlStr;
-			IDataReader dataReader = cmd.ExecuteReader();
+			IDbCommand cmd;
+			IDataReader dataReader;
+			try {
+				dbcon.Open();
+				cmd = dbcon.CreateCommand();
+				string sqlStr = getRecordsSQLString().Replace("$SERIAL_NUMBER", serialNumber.ToString());
+				sqlStr = sqlStr.Replace("$MIN_RECORD_NUMBER", lastUploadedRecord.ToString());
+				cmd.CommandText = sqlStr;
+				dataReader = cmd.ExecuteReader();
+			} catch {
+				// Closed here so that the export file and the copy are not left open for later runs.
+				writer.Close();
+				dbcon.Close();
+				throw;
+			}
 
 			// maxRecordNum stays 0 when no rows match; the caller ignores that result because
 			// numRecords is also 0.

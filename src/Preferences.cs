@@ -39,7 +39,7 @@ namespace LanroFen
             {
 
                 RegistryKey key = Registry.LocalMachine.OpenSubKey("SOFTWARE");
-                key = key.OpenSubKey("Spiro360", true);
+                key = key.OpenSubKey("Spiro360");
                 if (key != null)
                 {
                     object dirValue = key.GetValue("ProgramDataDir");
@@ -66,9 +66,10 @@ namespace LanroFen
                 
                 log = new Logger(programDataDir);
 
+                System.IO.StreamReader sr = null;
                 try
                 {
-                    System.IO.StreamReader sr = new System.IO.StreamReader(programDataDir + @"\SpiroConfig.txt");
+                    sr = new System.IO.StreamReader(programDataDir + @"\SpiroConfig.txt");
                     string line;
                     while ((line = sr.ReadLine()) != null)
                     {
@@ -141,6 +142,13 @@ namespace LanroFen
                 {
                     MessageBox.Show("Error reading preferences file.  See log file for details.", "Spiro360");
                     log.LogMessage(e.ToString());
+                }
+                finally
+                {
+                    if (sr != null)
+                    {
+                        sr.Close();
+                    }
                 }
             }
 
@@ -276,7 +284,7 @@ namespace LanroFen
             SecurityIdentifier everyoneIdentity = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
             FileSystemAccessRule accessRule = new FileSystemAccessRule(
                 everyoneIdentity,
-                FileSystemRights.FullControl,
+                FileSystemRights.ReadAndExecute,
                 InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                 PropagationFlags.None,
                 AccessControlType.Allow

@@ -216,6 +216,8 @@ namespace LanroFen.Tests
             NotificationIcon ni = Start(ServerUrl);
 
             OpenForm<ProgressForm>(ni, 0);
+            // A database change while the upload runs is exported after it, not beside it.
+            AutomaticRun(ni);
             WaitForRun(ni);
 
             Assert.Empty(Application.OpenForms.OfType<ProgressForm>());
