@@ -364,31 +364,31 @@ namespace LanroFen {
 				cmd.CommandText = SELECT_DEVICES_SQL;
 				dataReader = cmd.ExecuteReader();
 
-				int i;
+				int deviceId;
 				SpiroDevice spDevice;
 				ExportDeviceResults exportStats;
 
 				// This reader stays open while ExportDevice opens a second connection to the same
 				// copy.
 				while (dataReader.Read()) {
-					i = dataReader.GetInt32(0);
-					spDevice = prefs.getDevice(i);
+					deviceId = dataReader.GetInt32(0);
+					spDevice = prefs.getDevice(deviceId);
 					// A device missing from prefs counts as included and starts at record 0, so
 					// all of its records are selected.
 					if (spDevice == null || spDevice.includeInUpload) {
-						log.LogMessage("Exporting device: " + i);
+						log.LogMessage("Exporting device: " + deviceId);
 						if (spDevice == null) {
 							spDevice = new SpiroDevice();
-							spDevice.deviceId = i;
+							spDevice.deviceId = deviceId;
 							spDevice.includeInUpload = true;
 						}
-						exportStats = ExportDevice(notifyOnCompletion, i, spDevice.maxTestUploaded);
+						exportStats = ExportDevice(notifyOnCompletion, deviceId, spDevice.maxTestUploaded);
 						// Prefs advance only after UploadExportFile returns; if the upload throws,
 						// the outer catch skips this step, so the same records are selected again
 						// on the next run.
 						if (exportStats != null && exportStats.numRecords > 0) {
 							numRecordsUploaded += exportStats.numRecords;
-							uploader.UploadExportFile(i, exportStats.numRecords);
+							uploader.UploadExportFile(deviceId, exportStats.numRecords);
 							spDevice.lastUploadDate = exportStats.exportedAt.ToString();
 							// This becomes $MIN_RECORD_NUMBER next time; e.g. after sending
 							// records 41 to 45, the next query asks for RecNum > 45.
@@ -504,8 +504,8 @@ namespace LanroFen {
 								// Curve arrays are base64-encoded so raw bytes cannot add tabs or
 								// line breaks to the file.
 								if (dataReader.GetDataTypeName(i) == "LONGBINARY") {
-									byte[] tst = (byte[])dataReader.GetValue(i);
-									string base64encoded = Convert.ToBase64String(tst);
+									byte[] curve = (byte[])dataReader.GetValue(i);
+									string base64encoded = Convert.ToBase64String(curve);
 									writer.Write(base64encoded + "\t");
 								} else if (dataReader.GetDataTypeName(i) == "DATETIME") {
 									// Fixed 24-hour format, independent of the machine's culture.
@@ -514,8 +514,8 @@ namespace LanroFen {
 									//write these exactly as is
 									writer.Write(dataReader.GetValue(i) + "\t");
 								} else {
-									string tst = dataReader.GetString(i);
-									if (tst != "") {
+									string text = dataReader.GetString(i);
+									if (text != "") {
 										writer.Write(dataReader.GetValue(i) + "\t");
 									} else {
 										writer.Write("\t");
