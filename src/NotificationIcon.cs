@@ -2,9 +2,7 @@ using System;
 using System.IO;
 using System.Windows.Forms;
 using System.Drawing;
-using System.Security.Cryptography.X509Certificates;
 using System.Data;
-using System.Data.Common;
 using System.Data.Odbc;
 using System.Threading;
 using System.ComponentModel;
@@ -64,7 +62,7 @@ namespace LanroFen {
 
 		public NotificationIcon() {
 			// create supporting classes
-			prefs = new LanroFen.Preferences();
+			prefs = new Preferences();
 			// Must run before the Logger is created, because the log path comes from
 			// programDataDir.
 			prefs.read();
@@ -142,7 +140,7 @@ namespace LanroFen {
 			settings.Show();
 		}
 
-		public System.Data.DataTable getDeviceList(string databaseFile) {
+		public DataTable getDeviceList(string databaseFile) {
 			IDbConnection tmpConn;
 			string tmpConnString = @"Driver={Microsoft Access Driver (*.mdb)};Dbq=" + databaseFile + ";UID=dbuser;PWD=PASSWORD_PLACEHOLDER;";
 			tmpConn = new OdbcConnection(tmpConnString);
@@ -150,7 +148,7 @@ namespace LanroFen {
 			IDbCommand cmd = tmpConn.CreateCommand();
 			cmd.CommandText = SELECT_DEVICES_SQL;
 			IDataReader dataReader = cmd.ExecuteReader();
-			var dataTable = new System.Data.DataTable();
+			var dataTable = new DataTable();
 			dataTable.Load(dataReader);
 			// Renamed by position, following the column order in SELECT_DEVICES_SQL.
 			dataTable.Columns[0].ColumnName = "deviceId";
@@ -450,10 +448,9 @@ namespace LanroFen {
 		}
 
 		private ExportDeviceResults ExportDevice(bool showProgressDialog, int serialNumber, int lastUploadedRecord) {
-			StreamWriter writer = null;
 			// The same export file is overwritten for each device; the caller uploads or deletes
 			// it before the next device.
-			writer = new StreamWriter(prefs.programDataDir + @"\spiro_export.txt");
+			StreamWriter writer = new StreamWriter(prefs.programDataDir + @"\spiro_export.txt");
 
 			IDbConnection dbcon = new OdbcConnection(connectionString);
 			IDbCommand cmd;
@@ -485,7 +482,7 @@ namespace LanroFen {
 				bool moreColumns = true;
 				// A row stops at the first empty column name or the first exception; the remaining
 				// fields are not written, but the line is still ended and counted.
-				while (i < dataReader.FieldCount && moreColumns != false) {
+				while (i < dataReader.FieldCount && moreColumns) {
 					string columnName = "";
 					try {
 						columnName = dataReader.GetName(i);

@@ -121,7 +121,7 @@ namespace LanroFen
                             sd.deviceId = int.Parse(elements[1]);
 
                             elements = tokens[1].Split(delimiters2, 2);
-                            sd.includeInUpload = elements[1] == "True" ? true : false;
+                            sd.includeInUpload = elements[1] == "True";
 
                             elements = tokens[2].Split(delimiters2, 2);
                             sd.lastUploadDate = elements[1];
