@@ -135,8 +135,6 @@ namespace LanroFen
 
                         seenFields = true;
                     }
-
-                    sr.Close();
                 }
                 catch (Exception e)
                 {
